@@ -13,7 +13,7 @@ namespace ZENDALIA
 	using System.Drawing;
 	using System.Text.RegularExpressions;
 
-	using SharpCompress.Reader;
+	using SharpCompress.Readers;
 	using SharpCompress.Common;
 
 	using ICSharpCode.SharpZipLib.Zip;
@@ -315,9 +315,9 @@ namespace ZENDALIA
 			InitializeComponent();
 
 			InitWorker();
-			InitRenamers();
 
 			config = Config.Load(configFile);
+			InitRenamers();
 			SetConfigToUI(config);
 			imageExts.AddRange(config.ImageExts.Split(';'));
 			archiveExts.AddRange(config.ArchiveExts.Split(';'));
@@ -724,27 +724,29 @@ namespace ZENDALIA
 		// 解压缩，可能是压缩包
 		private void UnpackArchive(string archivePath, string unpackedPath, Config cfg)
 			{
-			ExtractOptions eo = ExtractOptions.ExtractFullPath;
-			if(cfg.IsOverwrite)
-				eo |= ExtractOptions.Overwrite;
+			ExtractionOptions eo = new ExtractionOptions();
+			eo.ExtractFullPath = true;
+			eo.Overwrite = cfg.IsOverwrite;
+			if(!Directory.Exists(unpackedPath))
+				Directory.CreateDirectory(unpackedPath);
 
 			archiveWatch.Start();
 			using(FileStream fs = File.OpenRead(archivePath))
 				{
-				IReader reader = ReaderFactory.Open(fs, Options.KeepStreamsOpen);
+				IReader reader = ReaderFactory.Open(fs, new SharpCompress.Readers.ReaderOptions { LeaveStreamOpen = true });
 				while(reader.MoveToNextEntry())
 					{
 					if(!reader.Entry.IsDirectory)
 						{
 						// 保留路径，文件存于unpackedPath下
-						string name = reader.Entry.FilePath;
+						string name = reader.Entry.Key;
 						if(cfg.IsFlattenArchive)
 							name = name.Replace('/', '.');
 						string fn = Path.Combine(unpackedPath, name);
-						if(!IsInsideDirectory(unpackedPath, Path.Combine(unpackedPath, reader.Entry.FilePath))
+						if(!IsInsideDirectory(unpackedPath, Path.Combine(unpackedPath, reader.Entry.Key))
 							|| !IsInsideDirectory(unpackedPath, fn))
 							{
-							Debug.Print(reader.Entry.FilePath + "\n" + "路径超出解压目录，已跳过");
+							Debug.Print(reader.Entry.Key + "\n" + "路径超出解压目录，已跳过");
 							continue;
 							}
 						if(cfg.IsOverwrite || !File.Exists(fn))
