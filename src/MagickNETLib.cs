@@ -1,7 +1,6 @@
 namespace ZENDALIA
 {
 	using System;
-	using System.IO;
 	using System.Globalization;
 
 	// 图像处理，封装 MagickNET.Image
@@ -123,10 +122,9 @@ namespace ZENDALIA
 			image.Quantize(1 << bits, dither);
 			}
 
-		// 按扩展名的格式保存，目录不存在时创建
+		// 按扩展名的格式保存
 		public void Save(string fn)
 			{
-			Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(fn)));
 			image.Write(fn);
 			}
 

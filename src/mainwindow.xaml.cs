@@ -753,11 +753,17 @@ namespace ZENDALIA
 							{
 							try
 								{
-								reader.WriteEntryToDirectory(unpackedPath, eo);
+								// 扁平化时按改后的文件名写出
+								if(cfg.IsFlattenArchive)
+									reader.WriteEntryToFile(fn, eo);
+								else
+									reader.WriteEntryToDirectory(unpackedPath, eo);
 								}
 							catch(IOException exc)
 								{
 								Debug.Print(fn + "\n" + exc.Message);
+								if(cfg.IsShowMessageBox)
+									MessageBox.Show("解压文件错误\n" + fn + "\n\n" + exc.Message);
 								}
 							archiveWatch.Stop();
 
@@ -811,6 +817,7 @@ namespace ZENDALIA
 			MyImageRenderListener mir = new MyImageRenderListener(pdfPath, unpackedPath, cfg, workerAll);
 			for(int i = 1; i <= pdfr.NumberOfPages; i++)
 				prcp.ProcessContent(i, mir);
+			pdfr.Close();
 			}
 
 		private void UnpackPdfRasterize(string pdfPath, string unpackedPath, Config cfg)
@@ -829,7 +836,7 @@ namespace ZENDALIA
 
 		private bool IsArchive(string fn)
 			{
-			string ext = Path.GetExtension(fn).Substring(1).ToLower();
+			string ext = Path.GetExtension(fn).TrimStart('.').ToLower();
 			if(archiveExts.Contains(ext))
 				return true;
 			return false;
@@ -899,18 +906,26 @@ namespace ZENDALIA
 				workerAll.ReportProgress(progress, "存PDF " + archiveFn2);
 				var ss = GetScreenSpec(cfg);
 				iTextSharp.text.Document doc = new iTextSharp.text.Document(new iTextSharp.text.Rectangle((float)ss.Width, (float)ss.Height));
-				PdfWriter pw = PdfWriter.GetInstance(doc, new FileStream(archiveFn2, FileMode.Create));
-				doc.Open();
-				foreach(var fn in dstFiles)
+				using(FileStream fs = new FileStream(archiveFn2, FileMode.Create))
 					{
-					iTextSharp.text.Image img = iTextSharp.text.Image.GetInstance(fn);
-					int x = (ss.Width - (int)img.Width) / 2;
-					int y = (ss.Height - (int)img.Height) / 2;
-					img.SetAbsolutePosition(x, y);
-					doc.Add(img);
-					doc.NewPage();
+					PdfWriter pw = PdfWriter.GetInstance(doc, fs);
+					doc.Open();
+					foreach(var fn in dstFiles)
+						{
+						iTextSharp.text.Image img = iTextSharp.text.Image.GetInstance(fn);
+						// 保持原尺寸时页面与图同大
+						int w = ss.Width == -1 ? (int)img.Width : ss.Width;
+						int h = ss.Height == -1 ? (int)img.Height : ss.Height;
+						doc.SetPageSize(new iTextSharp.text.Rectangle(w, h));
+						doc.NewPage();
+						int x = (w - (int)img.Width) / 2;
+						int y = (h - (int)img.Height) / 2;
+						img.SetAbsolutePosition(x, y);
+						doc.Add(img);
+						doc.NewPage();
+						}
+					doc.Close();
 					}
-				doc.Close();
 				}
 			archiveWatch.Stop();
 
@@ -1121,9 +1136,15 @@ namespace ZENDALIA
 			LoadConfigFromUI(config);
 			Config cfg = config;
 			var ss = GetScreenSpec(cfg);
+			if(ss.Width == -1)
+				{
+				this.tInfo.Text = "保持原尺寸时没有屏幕尺寸，不能生成点对点测试图";
+				return;
+				}
 			string ext = GetOutputExt(cfg);
 			string n = ss.Width.ToString() + "x" + ss.Height.ToString();
 			string fdst = FixDirString(cfg.DstFolder) + "TEST_" + n + @"\";
+			Directory.CreateDirectory(fdst);
 			List<string> dstFiles = new List<string>();
 			string fdstName;
 			fdstName = fdst + "test0" + ext;
@@ -1179,8 +1200,7 @@ namespace ZENDALIA
 		private static string FixDirString(string dir)
 			{
 			dir = dir.Trim();
-			char c = dir[dir.Length - 1];
-			if(c != '\\' && c != '/')
+			if(!dir.EndsWith(@"\") && !dir.EndsWith("/"))
 				dir += @"\";
 
 			return dir;

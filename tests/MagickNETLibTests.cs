@@ -52,7 +52,7 @@ namespace ZENDALIA.Tests
 			img.Levels("0.01;0.96;1.0");
 			img.Sharpen("1.0;0.7;0.5;0.1");
 			img.Quantize(4, true);
-			string fn = Path.Combine(dir, "out", "0001.png");
+			string fn = Path.Combine(dir, "0001.png");
 			img.Save(fn);
 
 			// 裁边后840x1256，适应600x800

@@ -62,6 +62,13 @@ namespace iTextSharp.text
 			{
 			}
 
+		// 下一页起用此尺寸
+		public bool SetPageSize(Rectangle size)
+			{
+			this.size = size;
+			return true;
+			}
+
 		// 页面在加入内容时才建立，故最后的NewPage不留空白页
 		public bool Add(Image img)
 			{
@@ -118,6 +125,11 @@ namespace iTextSharp.text.pdf
 		public int NumberOfPages
 			{
 			get { return document.NumberOfPages; }
+			}
+
+		public void Close()
+			{
+			document.Dispose();
 			}
 		}
 	}
