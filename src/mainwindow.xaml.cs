@@ -91,7 +91,7 @@ namespace ZENDALIA
 						{
 						try
 							{
-							config = (xser.Deserialize(fs) as Config);
+							config = xser.Deserialize(fs) as Config;
 							isOk = true;
 							}
 						catch(Exception exc)
@@ -103,19 +103,17 @@ namespace ZENDALIA
 				if(!isOk)
 					{
 					config = new Config();
-					Config c = config;
-
-					c.ScreenPresetList = new List<ScreenSpec>();
-					c.ScreenPresetList.Add(new ScreenSpec(600, 800, 4, "Kindle全屏", @"在原生系统每次打开文件要设置Enable Fullscreen"));
-					c.ScreenPresetList.Add(new ScreenSpec(800, 560, 4, "Kindle横版", @"针对原生系统，适用于大部分漫画，观看时需设置Kindle为横版模式"));
-					c.ScreenPresetList.Add(new ScreenSpec(600, 760, 4, "Kindle竖版", @"针对原生系统，适用于大部分文字书籍"));
-					c.ScreenPresetList.Add(new ScreenSpec(560, 735, 4, "KindlePDF", @"针对原生系统，多看系统请使用全屏分辨率。"));
-					c.ScreenPresetList.Add(new ScreenSpec(591, 787, 4, "K4多看PDF", ""));
-					c.ScreenPresetList.Add(new ScreenSpec(824, 1200, 4, "DX全屏", ""));
-					c.ScreenPresetList.Add(new ScreenSpec(584, 754, 4, "T1竖版PDF", ""));
-					c.ScreenPresetList.Add(new ScreenSpec(784, 555, 4, "T1横版PDF", ""));
-					c.ScreenPresetList.Add(new ScreenSpec(768, 1024, 4, "StoryHD全屏", ""));
-					c.SelectedScreenPreset = 0;
+					config.ScreenPresetList = new List<ScreenSpec>();
+					config.ScreenPresetList.Add(new ScreenSpec(600, 800, 4, "Kindle全屏", @"在原生系统每次打开文件要设置Enable Fullscreen"));
+					config.ScreenPresetList.Add(new ScreenSpec(800, 560, 4, "Kindle横版", @"针对原生系统，适用于大部分漫画，观看时需设置Kindle为横版模式"));
+					config.ScreenPresetList.Add(new ScreenSpec(600, 760, 4, "Kindle竖版", @"针对原生系统，适用于大部分文字书籍"));
+					config.ScreenPresetList.Add(new ScreenSpec(560, 735, 4, "KindlePDF", @"针对原生系统，多看系统请使用全屏分辨率。"));
+					config.ScreenPresetList.Add(new ScreenSpec(591, 787, 4, "K4多看PDF", ""));
+					config.ScreenPresetList.Add(new ScreenSpec(824, 1200, 4, "DX全屏", ""));
+					config.ScreenPresetList.Add(new ScreenSpec(584, 754, 4, "T1竖版PDF", ""));
+					config.ScreenPresetList.Add(new ScreenSpec(784, 555, 4, "T1横版PDF", ""));
+					config.ScreenPresetList.Add(new ScreenSpec(768, 1024, 4, "StoryHD全屏", ""));
+					config.SelectedScreenPreset = 0;
 					}
 
 				return config;
@@ -645,8 +643,7 @@ namespace ZENDALIA
 			List<string> fns = new List<string>();
 			if(Directory.Exists(src))
 				{
-				string[] arr1 = Directory.GetFiles(src, "*.pdf", SearchOption.AllDirectories);
-				fns.AddRange(arr1);
+				fns.AddRange(Directory.GetFiles(src, "*.pdf", SearchOption.AllDirectories));
 				}
 			fns.Sort();
 			return fns;
@@ -659,8 +656,7 @@ namespace ZENDALIA
 				{
 				foreach(var ext in archiveExts)
 					{
-					string[] arr1 = Directory.GetFiles(src, "*." + ext, SearchOption.AllDirectories);
-					fns.AddRange(arr1);
+					fns.AddRange(Directory.GetFiles(src, "*." + ext, SearchOption.AllDirectories));
 					}
 				}
 			fns.Sort();
@@ -673,8 +669,7 @@ namespace ZENDALIA
 				{
 				foreach(string ext in imageExts)
 					{
-					string[] arr1 = Directory.GetFiles(src, "*." + ext, SearchOption.AllDirectories);
-					imageFiles.AddRange(arr1);
+					imageFiles.AddRange(Directory.GetFiles(src, "*." + ext, SearchOption.AllDirectories));
 					}
 				}
 			imageFiles.Sort();
@@ -905,10 +900,10 @@ namespace ZENDALIA
 				{
 				workerAll.ReportProgress(progress, "存PDF " + archiveFn2);
 				var ss = GetScreenSpec(cfg);
-				iTextSharp.text.Document doc = new iTextSharp.text.Document(new iTextSharp.text.Rectangle((float)ss.Width, (float)ss.Height));
+				iTextSharp.text.Document doc = new iTextSharp.text.Document(new iTextSharp.text.Rectangle(ss.Width, ss.Height));
 				using(FileStream fs = new FileStream(archiveFn2, FileMode.Create))
 					{
-					PdfWriter pw = PdfWriter.GetInstance(doc, fs);
+					PdfWriter.GetInstance(doc, fs);
 					doc.Open();
 					foreach(var fn in dstFiles)
 						{
@@ -1003,7 +998,7 @@ namespace ZENDALIA
 					case PageOrder.L2R:
 						break;
 					}
-				double ratio = (double)mimg.Width / (double)mimg.Height;
+				double ratio = (double)mimg.Width / mimg.Height;
 				if(ratio > cfg.DualPageAspectRatio)
 					{
 					bool isB1 = cfg.PageOrder == PageOrder.L2R || cfg.PageOrder == PageOrder.B2T;
@@ -1046,10 +1041,10 @@ namespace ZENDALIA
 				ss.Height = img.Height;
 				}
 
-			double ratio = (double)img.Width / (double)img.Height;
-			bool isLSrc = ratio < 1f;
-			double ratio2 = (double)ss.Width / (double)ss.Height;
-			bool isLDst = ratio2 < 1f;
+			double ratio = (double)img.Width / img.Height;
+			bool isLSrc = ratio < 1;
+			double ratio2 = (double)ss.Width / ss.Height;
+			bool isLDst = ratio2 < 1;
 			if(isLSrc != isLDst)
 				{
 				img.image.Rotate(isLSrc ? -90 : 90);
@@ -1074,7 +1069,7 @@ namespace ZENDALIA
 					default:
 						break;
 					}
-				MagickNET.Geometry geo = new MagickNET.Geometry(gm); 
+				MagickNET.Geometry geo = new MagickNET.Geometry(gm);
 				img.Resize(geo, cfg.ResizeGamma);
 				}
 			EnhanceOutput(img, cfg);
@@ -1146,8 +1141,7 @@ namespace ZENDALIA
 			string fdst = FixDirString(cfg.DstFolder) + "TEST_" + n + @"\";
 			Directory.CreateDirectory(fdst);
 			List<string> dstFiles = new List<string>();
-			string fdstName;
-			fdstName = fdst + "test0" + ext;
+			string fdstName = fdst + "test0" + ext;
 			GenerateTestPattern(ss.Width, ss.Height, "gray50", "XY", fdstName);
 			dstFiles.Add(fdstName);
 			fdstName = fdst + "test1" + ext;
