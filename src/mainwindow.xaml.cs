@@ -1001,14 +1001,14 @@ namespace ZENDALIA
 				double ratio = (double)mimg.Width / mimg.Height;
 				if(ratio > cfg.DualPageAspectRatio)
 					{
-					bool isB1 = cfg.PageOrder == PageOrder.L2R || cfg.PageOrder == PageOrder.B2T;
+					bool isLeftFirst = cfg.PageOrder == PageOrder.L2R || cfg.PageOrder == PageOrder.B2T;
 					// 横图
 					int w1 = (int)((double)mimg.Width / 2 + 0.5);
 					int w2 = mimg.Width - w1;
 
-					var mimg1 = mimg.Crop(w1, mimg.Height, isB1 ? 0 : w2, 0);
+					var mimg1 = mimg.Crop(w1, mimg.Height, isLeftFirst ? 0 : w2, 0);
 					ProcessSubImage(mimg1, cfg, dstFullName0, dstFiles);
-					var mimg2 = mimg.Crop(w1, mimg.Height, isB1 ? w2 : 0, 0);
+					var mimg2 = mimg.Crop(w1, mimg.Height, isLeftFirst ? w2 : 0, 0);
 					ProcessSubImage(mimg2, cfg, dstFullName1, dstFiles);
 					isSplit = true;
 					}
